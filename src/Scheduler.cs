@@ -192,7 +192,9 @@ namespace SelraNia.Shared.JobScheduler
             JobDetail details = _scheduler.GetJobDetail(jobName, groupName);
 
             // Throws if the job does not exist, because GetJobDetail then gives null.
-            return Job.FromData<T>(details.JobDataMap.WrappedMap);
+            var job = Job.FromData<T>(details.JobDataMap.WrappedMap);
+            job.Name = details.Name;
+            return job;
         }
 
         /// <summary>

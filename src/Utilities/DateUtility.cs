@@ -42,7 +42,7 @@ namespace SelraNia.Shared.JobScheduler.Utilities
 			}
 			if (everyMonth <= 0)
 			{
-				throw new ArgumentException("Argument should be greater than zero.", "everyWeek");
+				throw new ArgumentException("Argument should be greater than zero.", "everyMonth");
 			}
 			if (everyMonth == 1)
 			{
