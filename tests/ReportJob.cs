@@ -1,8 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
-using SelraNia.Shared.JobScheduler;
 
 namespace SelraNia.Shared.JobScheduler.Tests
 {
