@@ -160,7 +160,7 @@ namespace SelraNia.Shared.JobScheduler
                     jobLog.Write(JobLog.Level.Warning, "Current month ('{0}') isn't scheduled.", currentDate.Date);
                     return;
                 }
-                else if (nextFierTimeUTC.HasValue && EveryMonth > 12)
+                else if (nextFierTimeUTC.HasValue && 12 % EveryMonth != 0)
                 {
                     nextFierTimeUTC =  currentDate.AddMonths(EveryMonth);
                 }

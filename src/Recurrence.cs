@@ -32,10 +32,7 @@ namespace SelraNia.Shared.JobScheduler
         public int Occurrences { get; set; }
         [DataMember]
         public int RepeatEvery { get; set; }
-        /// <summary>
-        /// Not a data member, so Enabled is lost in data-contract serialization and the receiver
-        /// gets false.
-        /// </summary>
+        [DataMember]
         public bool Enabled { get; set; }
 
         public bool HasNoEndDate()

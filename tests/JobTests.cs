@@ -27,7 +27,7 @@ namespace SelraNia.Shared.JobScheduler.Tests
         }
 
         [Fact]
-        public void Execute_KeepsTheOccurrenceLimitAndTheWeekInterval()
+        public void Execute_KeepsTheOccurrenceLimitAndTheWeekAndMonthIntervals()
         {
             var limited = new ReportJob(402, 61) { MaxOccurrences = 1 };
             var context = Fired(limited, Start.AddDays(7), Start.AddDays(14));
@@ -43,6 +43,13 @@ namespace SelraNia.Shared.JobScheduler.Tests
             everyThirdWeek.Execute(Fired(everyThirdWeek, Start.AddDays(21), Start.AddDays(28).AddMinutes(5)));
             var run = Assert.Single(ReportJob.Runs, r => r.JobName == everyThirdWeek.Name);
             Assert.Equal(Start.AddDays(42), run.NextFireTimeUtc);
+
+            // Every fifth month, which the trigger fires monthly: month 1 is skipped; month 5 runs,
+            // told month 10.
+            var everyFifthMonth = new ReportJob(405, 64) { EveryMonth = 5 };
+            everyFifthMonth.Execute(Fired(everyFifthMonth, Start.AddMonths(1), Start.AddMonths(2)));
+            everyFifthMonth.Execute(Fired(everyFifthMonth, Start.AddMonths(5), Start.AddMonths(6)));
+            Assert.Equal(Start.AddMonths(10), Assert.Single(ReportJob.Runs, r => r.JobName == everyFifthMonth.Name).NextFireTimeUtc);
         }
 
         [Fact]

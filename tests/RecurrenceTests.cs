@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
+using System.Runtime.Serialization;
 using SelraNia.Common.JobScheduler;
 using SelraNia.Shared.JobScheduler.Recurrences;
 using SelraNia.Shared.JobScheduler.Utilities;
@@ -47,6 +49,12 @@ namespace SelraNia.Shared.JobScheduler.Tests
             var cMonthly = Assert.IsType<CMonthlyRecurrence>(converted[1].CRecurrence);
             Assert.Equal((3, DayOfWeek.Friday), (cMonthly.DayNumber, cMonthly.Weekday));
 
+            var serializer = new DataContractSerializer(typeof(WeeklyRecurrence));
+            var stream = new MemoryStream();
+            serializer.WriteObject(stream, weekly);
+            stream.Position = 0;
+            Assert.True(((WeeklyRecurrence)serializer.ReadObject(stream)).Enabled);
+
             var back = Assert.IsType<MonthlyRecurrence>(Recurrence.CreateFrom(cMonthly));
             Assert.Equal((3, DayOfWeek.Friday), (back.DayNumber, back.Weekday));
             var jobBack = new ReportJob();
@@ -75,8 +83,8 @@ namespace SelraNia.Shared.JobScheduler.Tests
 
         [Theory]
         [InlineData(15, null, 3, "0 0 6 15 3/3 ?")]
-        [InlineData(3, DayOfWeek.Monday, 1, "0 0 6 ? 3/1 2#3")]
-        [InlineData(-1, DayOfWeek.Friday, 2, "0 0 6 ? 3/2 6L")]
+        [InlineData(3, DayOfWeek.Monday, 1, "0 0 6 ? 1/1 2#3")]
+        [InlineData(-1, DayOfWeek.Friday, 2, "0 0 6 ? 1/2 6L")]
         public void CronUtility_TurnsMonthlyRecurrencesIntoCronAndBack(int dayNumber, DayOfWeek? weekday, int repeatEvery, string expected)
         {
             var monthly = new MonthlyRecurrence { DayNumber = dayNumber, Weekday = weekday, RepeatEvery = repeatEvery, StartDate = March, StartTime = new TimeSpan(6, 0, 0) };
@@ -91,7 +99,8 @@ namespace SelraNia.Shared.JobScheduler.Tests
         [Fact]
         public void CronUtility_ReducesLongMonthIntervalsAndRejectsBadInput()
         {
-            Assert.Equal("0 0 6 15 3/2 ?", CronUtility.CreateExpression(new MonthlyRecurrence { DayNumber = 15, RepeatEvery = 14, StartDate = March, StartTime = new TimeSpan(6, 0, 0) }));
+            Assert.Equal("0 0 6 15 1/2 ?", CronUtility.CreateExpression(new MonthlyRecurrence { DayNumber = 15, RepeatEvery = 14, StartDate = March, StartTime = new TimeSpan(6, 0, 0) }));
+            Assert.Equal("0 0 6 15 3/12 ?", CronUtility.CreateExpression(new MonthlyRecurrence { DayNumber = 15, RepeatEvery = 24, StartDate = March, StartTime = new TimeSpan(6, 0, 0) }));
             Assert.Throws<Exception>(() => CronUtility.CreateRecurrence("0 0 6 * *"));
             Assert.Throws<Exception>(() => CronUtility.CreateExpression(new WeeklyRecurrence()));
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Numerics;
 using SelraNia.Common.JobScheduler;
 
 namespace SelraNia.Shared.JobScheduler.Utilities
@@ -62,14 +63,15 @@ namespace SelraNia.Shared.JobScheduler.Utilities
 
             string expression;
             int repeat = recurrence.RepeatEvery;
-            // Months above 12 are reduced modulo 12, e.g. every 14 months becomes "/2"; an exact
-            // 12 stays 12, but 24 becomes "/0".
-            if (recurrence.Type == RecurrenceType.Monthly && repeat > 12)
+            // Quartz counts months within one year, so a monthly interval becomes the largest step
+            // that divides both it and 12, e.g. every 14 months "/2", every 24 months "/12";
+            // Job.Execute skips the months in between.
+            if (recurrence.Type == RecurrenceType.Monthly && repeat > 0)
             {
-                repeat = repeat % 12;
+                repeat = (int)BigInteger.GreatestCommonDivisor(repeat, 12);
             }
             // Uses the unreduced value for the test, so a positive interval always gets a "/n"
-            // suffix, e.g. "3/2" starts in March, then every two months.
+            // suffix, e.g. "1/2" is every odd month.
             string repeatSymbol = recurrence.RepeatEvery > 0 ? Symbols.Every + repeat.ToString() : string.Empty;
 
             switch (recurrence.Type)
@@ -90,6 +92,9 @@ namespace SelraNia.Shared.JobScheduler.Utilities
                     break;
                 case RecurrenceType.Monthly:
                     var monthly = (MonthlyRecurrence)recurrence;
+                    // Starts at the first month of the year in step with the start month, so the
+                    // runs go on past December, e.g. every 2 months from November gives "1/2".
+                    string months = (repeat > 0 ? (monthly.StartDate.Month - 1) % repeat + 1 : monthly.StartDate.Month).ToString() + repeatSymbol;
 
                     if (monthly.Weekday == null)
                     {
@@ -99,7 +104,7 @@ namespace SelraNia.Shared.JobScheduler.Utilities
                                monthly.StartTime.Minutes, // Minutes
                                monthly.StartTime.Hours, // Hours
                                monthly.DayNumber, // Day of Month
-                               monthly.StartDate.Month.ToString() + repeatSymbol, // Month
+                               months, // Month
                                Symbols.Any); // Weekday
                     }
                     else
@@ -116,7 +121,7 @@ namespace SelraNia.Shared.JobScheduler.Utilities
                             monthly.StartTime.Minutes, // Minutes
                             monthly.StartTime.Hours, // Hours
                             Symbols.Any, // Day of Month
-                            monthly.StartDate.Month.ToString() + repeatSymbol, // Month
+                            months, // Month
                             ((int)monthly.Weekday.Value + WEEKDAY_SHIFT).ToString() + numberWithSymbol); // Weekday
                     }
                     break;
