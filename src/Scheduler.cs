@@ -121,8 +121,8 @@ namespace SelraNia.Shared.JobScheduler
         {
             Log.GetLog().Debug("Entering Start");
             Initialize();
-            // Quartz cannot be started after shutdown; Stop only shuts down a started, not yet
-            // shut down scheduler.
+            // Quartz cannot be started after shutdown, so Stop drops the Quartz scheduler and
+            // Initialize builds a new one.
             if (!_scheduler.IsStarted)
             {
                 Log.GetLog().Debug("Starting scheduler");
@@ -136,11 +136,12 @@ namespace SelraNia.Shared.JobScheduler
             if (_scheduler == null)
             { return; }
 
-            if (_scheduler.IsStarted && !_scheduler.IsShutdown)
+            if (!_scheduler.IsShutdown)
             {
                 // True waits for running jobs to finish before returning.
                 _scheduler.Shutdown(true);
             }
+            _scheduler = null;
         }
 
         /// <summary>

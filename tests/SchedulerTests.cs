@@ -28,19 +28,21 @@ namespace SelraNia.Shared.JobScheduler.Tests
         }
 
         [Fact]
-        public void Stop_ShutsDownOnlyAStartedScheduler()
+        public void Stop_ShutsDownAndStartBuildsANewScheduler()
         {
             var scheduler = new Scheduler(null, "QRTZ_STOP_");
             scheduler.Stop();
             scheduler.Add(new ReportJob(302, 1), Weekly(DayOfWeek.Monday));
+            // Never started, but shut down all the same: its in-memory jobs go with it.
             scheduler.Stop();
             scheduler.Start();
             scheduler.Add(new ReportJob(302, 2), Weekly(DayOfWeek.Monday));
-            Assert.Equal(2, scheduler.LoadEntityJobs<ReportJob>(302).Count);
+            Assert.Single(scheduler.LoadEntityJobs<ReportJob>(302));
 
             scheduler.Stop();
-            var ex = Assert.ThrowsAny<Exception>(() => scheduler.Add(new ReportJob(302, 3), Weekly(DayOfWeek.Monday)));
-            Assert.Contains("shutdown", ex.Message, StringComparison.OrdinalIgnoreCase);
+            scheduler.Start();
+            Assert.Empty(scheduler.LoadEntityJobs<ReportJob>(302));
+            scheduler.Stop();
         }
 
         [Fact]
