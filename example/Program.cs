@@ -69,10 +69,10 @@ namespace SelraNia.Shared.JobScheduler.Example
                 EntityName = "Report";
             }
 
-            public override bool Execute(string JobName, IDictionary data, DateTime? NextFierTimeUTC = null)
+            public override bool Execute(string JobName, IDictionary data, DateTime? NextFireTimeUTC = null)
             {
                 Console.WriteLine("Executed {0}: user {1}, creator {2}, report {3}; next fire time {4:u}.",
-                    JobName, data["UserID"], data["CreatorID"], data["ReportID"], NextFierTimeUTC);
+                    JobName, data["UserID"], data["CreatorID"], data["ReportID"], NextFireTimeUTC);
                 ReportFired.Set();
                 return true;
             }

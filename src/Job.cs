@@ -36,7 +36,7 @@ namespace SelraNia.Shared.JobScheduler
         private int _occurrences;
 
         /// <returns>true if execution is reported to be successful.</returns>
-        abstract public bool Execute(string JobName, IDictionary data, DateTime? NextFierTimeUTC = null);
+        abstract public bool Execute(string JobName, IDictionary data, DateTime? NextFireTimeUTC = null);
         abstract protected CJob CreateBlankCJob();
 
         #region Constructors
@@ -95,14 +95,14 @@ namespace SelraNia.Shared.JobScheduler
                 }
             }
 
-            DateTime? nextFierTimeUTC = context.NextFireTimeUtc;
+            DateTime? nextFireTimeUTC = context.NextFireTimeUtc;
             // Keeps the next fire date but forces the time of day of the scheduled fire, e.g. next
             // 03:05 on the 14th with scheduled 03:00 becomes 03:00 on the 14th.
-            if (nextFierTimeUTC.HasValue && context.ScheduledFireTimeUtc.HasValue)
+            if (nextFireTimeUTC.HasValue && context.ScheduledFireTimeUtc.HasValue)
             {
                 TimeSpan newTimeOfDay = context.ScheduledFireTimeUtc.Value.TimeOfDay;
-                jobLog.Write(JobLog.Level.Information, "Updating time for nextFireTimeUtc from {0} to {1}", nextFierTimeUTC.Value.TimeOfDay.ToString(), newTimeOfDay.ToString());
-                nextFierTimeUTC = nextFierTimeUTC.Value.Date + newTimeOfDay;
+                jobLog.Write(JobLog.Level.Information, "Updating time for nextFireTimeUtc from {0} to {1}", nextFireTimeUTC.Value.TimeOfDay.ToString(), newTimeOfDay.ToString());
+                nextFireTimeUTC = nextFireTimeUTC.Value.Date + newTimeOfDay;
             }
 
             // Interval checks are skipped for recovered runs, so a recovered run always reaches
@@ -129,12 +129,12 @@ namespace SelraNia.Shared.JobScheduler
                     jobLog.Write(JobLog.Level.Warning, "Current week ('{0}') isn't scheduled.", currentDate.Date);
                     return;
                 }
-                else if (nextFierTimeUTC.HasValue && EveryWeek > 1)
+                else if (nextFireTimeUTC.HasValue && EveryWeek > 1)
                 {
                     // The trigger fires weekly, so the reported next fire time is moved to the
                     // next scheduled week, e.g. EveryWeek 3 adds 14 days.
                     int days = (EveryWeek - 1) * 7;
-                    nextFierTimeUTC = nextFierTimeUTC.Value.AddDays(days);
+                    nextFireTimeUTC = nextFireTimeUTC.Value.AddDays(days);
                 }
             }
 
@@ -160,9 +160,9 @@ namespace SelraNia.Shared.JobScheduler
                     jobLog.Write(JobLog.Level.Warning, "Current month ('{0}') isn't scheduled.", currentDate.Date);
                     return;
                 }
-                else if (nextFierTimeUTC.HasValue && 12 % EveryMonth != 0)
+                else if (nextFireTimeUTC.HasValue && 12 % EveryMonth != 0)
                 {
-                    nextFierTimeUTC =  currentDate.AddMonths(EveryMonth);
+                    nextFireTimeUTC =  currentDate.AddMonths(EveryMonth);
                 }
             }
 
@@ -170,7 +170,7 @@ namespace SelraNia.Shared.JobScheduler
             {
                 // Any exception from the derived job is logged and swallowed so it never reaches
                 // the scheduler.
-                bool success = Execute(context.JobDetail.Name, context.JobDetail.JobDataMap.WrappedMap, nextFierTimeUTC);
+                bool success = Execute(context.JobDetail.Name, context.JobDetail.JobDataMap.WrappedMap, nextFireTimeUTC);
                 jobLog.Write(JobLog.Level.Information, "Reported execution success = {0}.", success);
             }
             catch (Exception ex)

@@ -24,9 +24,9 @@ namespace SelraNia.Shared.JobScheduler.Tests
         public string Title { get; set; }
         public bool Throws { get; set; }
 
-        public override bool Execute(string JobName, IDictionary data, DateTime? NextFierTimeUTC = null)
+        public override bool Execute(string JobName, IDictionary data, DateTime? NextFireTimeUTC = null)
         {
-            Runs.Enqueue(new ReportRun { JobName = JobName, ReportId = (string)data["ReportID"], NextFireTimeUtc = NextFierTimeUTC });
+            Runs.Enqueue(new ReportRun { JobName = JobName, ReportId = (string)data["ReportID"], NextFireTimeUtc = NextFireTimeUTC });
             if (Throws) { throw new InvalidOperationException("Report failed."); }
             return true;
         }
