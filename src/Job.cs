@@ -27,7 +27,7 @@ namespace SelraNia.Shared.JobScheduler
         const string MAX_OCCURRENCES_KEY        = "MaxOccurrences";
         const string OCCURRENCES_KEY            = "Occurrences";
         const string EVERY_WEEK_KEY           = "EveryWeek";
-        const string EVERY_Month_KEY          = "EveryMonth";
+        const string EVERY_MONTH_KEY          = "EveryMonth";
         //Email
         protected const string DEFAULT_FROM_MAIL    = "dont@reply.me";
         protected const string ERROR_DEFAULT_SUBJECT= "(UNKNOWN SUBJECT)";
@@ -145,17 +145,17 @@ namespace SelraNia.Shared.JobScheduler
                 jobLog.Write(JobLog.Level.Information, "Repeat every {0} month(s) starting '{1}'.", EveryMonth, jobStartDate.Date);
 
                 // Defaults to true, so if the month check throws, the job still runs.
-                bool isCurrentWeekScheduled = true;
+                bool isCurrentMonthScheduled = true;
                 try
                 {
-                    isCurrentWeekScheduled = DateUtility.IsScheduledMonth(currentDate, jobStartDate, EveryMonth);
+                    isCurrentMonthScheduled = DateUtility.IsScheduledMonth(currentDate, jobStartDate, EveryMonth);
                 }
                 catch (Exception ex)
                 {
                     jobLog.Write(JobLog.Level.Error, "Failed to check scheduled week: {0}", ex.Message);
                 }
 
-                if (!isCurrentWeekScheduled)
+                if (!isCurrentMonthScheduled)
                 {
                     jobLog.Write(JobLog.Level.Warning, "Current month ('{0}') isn't scheduled.", currentDate.Date);
                     return;
@@ -193,7 +193,7 @@ namespace SelraNia.Shared.JobScheduler
                                {MAX_OCCURRENCES_KEY, MaxOccurrences.ToString()},
                                {OCCURRENCES_KEY, _occurrences.ToString()},
                                {EVERY_WEEK_KEY, EveryWeek.ToString()},
-                               {EVERY_Month_KEY, EveryMonth.ToString()}
+                               {EVERY_MONTH_KEY, EveryMonth.ToString()}
                        };
         }
         public static string CreateUniqueName()
@@ -263,7 +263,7 @@ namespace SelraNia.Shared.JobScheduler
 
             _occurrences = ReadValueAsInt(data, OCCURRENCES_KEY);
             try { EveryWeek = ReadValueAsInt(data, EVERY_WEEK_KEY); } catch (KeyNotFoundException) { CommonLogging.Log.GetLog().Warn(string.Format("Couldn't find the '{0}' value in job state.", EVERY_WEEK_KEY)); }
-            try { EveryMonth = ReadValueAsInt(data, EVERY_Month_KEY); } catch (KeyNotFoundException) { CommonLogging.Log.GetLog().Warn(string.Format("Couldn't find the '{0}' value in job state.", EVERY_Month_KEY)); }
+            try { EveryMonth = ReadValueAsInt(data, EVERY_MONTH_KEY); } catch (KeyNotFoundException) { CommonLogging.Log.GetLog().Warn(string.Format("Couldn't find the '{0}' value in job state.", EVERY_MONTH_KEY)); }
         }
         /// <summary>  Override to change UserID reading from IDictionary.</summary>
         protected virtual long ReadUserID(IDictionary data)
