@@ -286,26 +286,26 @@ namespace SelraNia.Shared.JobScheduler
         }
         protected int ReadValueAsInt(IDictionary data, string key)
         {
-            string entityId = ReadValueAsString(data, key);
-            int intId;
-            if (!int.TryParse(entityId, out intId)) { ThrowWrongValueFormat(entityId); }
-            return intId;
+            string text = ReadValueAsString(data, key);
+            int number;
+            if (!int.TryParse(text, out number)) { ThrowWrongValueFormat(text); }
+            return number;
         }
         protected long ReadValueAsLong(IDictionary data, string key)
         {
-            string entityId = ReadValueAsString(data, key);
-            long longId;
-            if (!long.TryParse(entityId, out longId)) { ThrowWrongValueFormat(entityId); }
-            return longId;
+            string text = ReadValueAsString(data, key);
+            long number;
+            if (!long.TryParse(text, out number)) { ThrowWrongValueFormat(text); }
+            return number;
         }
         protected string ReadValueAsString(IDictionary data, string key)
         {
             object value = ReadValue(data, key);
-            string stringId = value as string;
+            string text = value as string;
             // Only null is rejected here; a non-string value yields null and then fails parsing in
             // the caller.
             if (value == null) { ThrowWrongValueFormat(value); }
-            return stringId;
+            return text;
         }
         protected object ReadValue(IDictionary data, string key)
         {
@@ -356,8 +356,8 @@ namespace SelraNia.Shared.JobScheduler
 
                     if (principal.PrincipalType == PrincipalTypeEnum.Group)
                     {
-                        Group groupMail = principal as Group;
-                        foreach(var user in groupMail.Members)
+                        Group group = principal as Group;
+                        foreach(var user in group.Members)
                         {
                             if (!emails.Contains(user.PrettyEmailAddress)) { emails.Add(user.PrettyEmailAddress); }
                         }
