@@ -279,10 +279,10 @@ namespace SelraNia.Shared.JobScheduler
             Initialize();
             var entity = new T();
             var groupName = Job.CreateGroupName(userId, entity.EntityName);
-            var jobsName = _scheduler.GetJobNames(groupName);
+            var jobNames = _scheduler.GetJobNames(groupName);
 
             var list = new List<ScheduledJob>();
-            foreach (string jobName in jobsName)
+            foreach (string jobName in jobNames)
             {
                 JobDetail details = _scheduler.GetJobDetail(jobName, groupName);
 
@@ -352,8 +352,8 @@ namespace SelraNia.Shared.JobScheduler
             Initialize();
             var entity = new T();
             var groupName = Job.CreateGroupName(userId, entity.EntityName);
-            var jobsName = _scheduler.GetJobNames(groupName);
-            foreach (string jobName in jobsName)
+            var jobNames = _scheduler.GetJobNames(groupName);
+            foreach (string jobName in jobNames)
             {
                 _scheduler.DeleteJob(jobName, groupName);
             }
@@ -368,8 +368,8 @@ namespace SelraNia.Shared.JobScheduler
             Initialize();
             var entity = new T();
             var groupName = Job.CreateGroupName(userId, entity.EntityName);
-            var jobsName = _scheduler.GetJobNames(groupName);
-            foreach (string jobName in jobsName)
+            var jobNames = _scheduler.GetJobNames(groupName);
+            foreach (string jobName in jobNames)
             {
                 JobDetail details = _scheduler.GetJobDetail(jobName, groupName);
 
