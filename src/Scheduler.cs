@@ -95,10 +95,9 @@ namespace SelraNia.Shared.JobScheduler
                 {
                     Log.GetLog().Debug("_scheduler is null, creating instance");
                     var properties = CreateProperties();
-                    var allProperties = properties.AllKeys;
                     var props = "";
                     var delim = "";
-                    foreach (var prop in allProperties)
+                    foreach (var prop in properties.AllKeys)
                     {
                         props = props + delim + "{" + prop + ": " + properties[prop] + "}";
                         delim = ",";
