@@ -204,10 +204,9 @@ namespace SelraNia.Shared.JobScheduler.Utilities
                 }
                 else
                 {
-                    var items2 = weekday.Split(',');
-                    foreach (var weekday2 in items2)
+                    foreach (var weekdayNumber in weekday.Split(','))
                     {
-                        entity.Weekdays.Add((DayOfWeek)(Int32.Parse(weekday2) - WEEKDAY_SHIFT));
+                        entity.Weekdays.Add((DayOfWeek)(Int32.Parse(weekdayNumber) - WEEKDAY_SHIFT));
                     }
                 }
 
