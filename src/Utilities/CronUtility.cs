@@ -163,56 +163,56 @@ namespace SelraNia.Shared.JobScheduler.Utilities
                 int months;
                 ReadValue(items[Indexes.Month], Symbols.Every, out months);
 
-                var entity = new MonthlyRecurrence();
+                var monthly = new MonthlyRecurrence();
                 if (items[Indexes.DayOfMonth] != Symbols.Any.ToString())
                 {
-                    entity.DayNumber = Int32.Parse(items[Indexes.DayOfMonth]);
+                    monthly.DayNumber = Int32.Parse(items[Indexes.DayOfMonth]);
                 }
                 else if (items[Indexes.DayOfWeek].Contains(Symbols.Number.ToString()))
                 {
                     string number = items[Indexes.DayOfWeek].Substring(
                         items[Indexes.DayOfWeek].IndexOf(Symbols.Number) + 1);
 
-                    entity.DayNumber = Int32.Parse(number);
+                    monthly.DayNumber = Int32.Parse(number);
                 }
                 else if (items[Indexes.DayOfWeek].EndsWith(Symbols.Last.ToString()))
                 {
-                    entity.DayNumber = -1;
+                    monthly.DayNumber = -1;
                     weekday = weekday.TrimEnd(Symbols.Last);
                 }
 
                 if (weekday != Symbols.All.ToString() && weekday != Symbols.Any.ToString())
                 {
-                    entity.Weekday = (DayOfWeek)(Int32.Parse(weekday) - WEEKDAY_SHIFT);
+                    monthly.Weekday = (DayOfWeek)(Int32.Parse(weekday) - WEEKDAY_SHIFT);
                 }
 
-                entity.RepeatEvery = months;
+                monthly.RepeatEvery = months;
 
                 // Seconds are dropped; only hours and minutes come back.
-                entity.StartTime = new TimeSpan(Int32.Parse(items[Indexes.Hours]), Int32.Parse(items[Indexes.Minutes]), 0);
+                monthly.StartTime = new TimeSpan(Int32.Parse(items[Indexes.Hours]), Int32.Parse(items[Indexes.Minutes]), 0);
 
-                return entity;
+                return monthly;
             }
             else
             {
-                var entity = new WeeklyRecurrence();
+                var weekly = new WeeklyRecurrence();
 
                 if (weekday.Equals(Symbols.All.ToString()))
                 {
                     // "*" is read as all seven days.
-                    entity.Weekdays.AddRange((DayOfWeek[])Enum.GetValues(typeof(DayOfWeek)));
+                    weekly.Weekdays.AddRange((DayOfWeek[])Enum.GetValues(typeof(DayOfWeek)));
                 }
                 else
                 {
                     foreach (var weekdayNumber in weekday.Split(','))
                     {
-                        entity.Weekdays.Add((DayOfWeek)(Int32.Parse(weekdayNumber) - WEEKDAY_SHIFT));
+                        weekly.Weekdays.Add((DayOfWeek)(Int32.Parse(weekdayNumber) - WEEKDAY_SHIFT));
                     }
                 }
 
-                entity.StartTime = new TimeSpan(Int32.Parse(items[Indexes.Hours]), Int32.Parse(items[Indexes.Minutes]), 0);
+                weekly.StartTime = new TimeSpan(Int32.Parse(items[Indexes.Hours]), Int32.Parse(items[Indexes.Minutes]), 0);
 
-                return entity;
+                return weekly;
             }
         }
 
